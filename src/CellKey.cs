@@ -2,15 +2,15 @@ namespace BrideTro.Perio;
 
 /// <summary>
 /// Identifies a single cell in the perio entry surface. Site-level fields use
-/// all three components; tooth-level fields (mobility, FMPF) use <see cref="Site.B"/>
+/// all three components; tooth-level fields (mobility, the missing mark) use <see cref="Site.B"/>
 /// as a placeholder and are normalized by <see cref="ToothLevel"/>.
 /// </summary>
 public readonly record struct CellKey(int Tooth, Field Field, Site Site)
 {
     /// <summary>
-    /// Only mobility and furcation multiple count as tooth-level; every other field is site-level.
+    /// Only mobility and the missing mark count as tooth-level; every other field is site-level.
     /// </summary>
-    public static bool IsToothLevel(Field field) => field is Field.Mobility or Field.FurcationMultiple;
+    public static bool IsToothLevel(Field field) => field is Field.Mobility or Field.Missing;
 
     /// <summary>
     /// Tooth-level fields always get Site.B, so two keys for the same tooth and field compare

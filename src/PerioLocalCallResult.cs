@@ -3,7 +3,6 @@ namespace BrideTro.Perio;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using BrideTro.VoiceAi;
 
 ///<summary>What happened this turn, for the log: the voice's calls in order, how long the answer took, what the voice heard that fits nowhere, the local call if any, and how the turn ended.</summary>
 public sealed record PerioTurnReport(

@@ -28,6 +28,9 @@ public sealed partial class PerioSession
 
     public void SetNote(string note) => Chart.SetNote(note);
 
+    /// <summary>Whether the cell holds a value; a marker cell only when its mask is not 0.</summary>
+    public bool HasValue(CellKey key) => Chart.Get(key) is { } value && (key.Field != Field.Markers || value != 0);
+
     /// <summary>The arch and side being charted: the active head's spot, or the spot just before it when that one holds a number; null when there is neither.</summary>
     public (bool Upper, Side Side)? ChartingStretch()
     {
@@ -362,8 +365,7 @@ public sealed partial class PerioSession
             var keys = _undo[^1].Changes.Select(c => c.Key).ToList();
             // The tooth is named only when every change touches a furcation or mobility field and
             // all of them are on one tooth; any other field, or two teeth, gives null.
-            FindingTooth = keys.All(k => k.Field is Field.FurcationLabial or Field.FurcationLingual
-                                      or Field.MobilityLabial or Field.MobilityLingual)
+            FindingTooth = keys.All(k => k.Field is Field.Furcation or Field.Mobility)
                            && keys.Select(k => k.Tooth).Distinct().Count() == 1
                 ? keys[0].Tooth : (int?)null;
         }
@@ -826,5 +828,3 @@ public sealed partial class PerioSession
     }
 }
 
-/// <summary>The prompt's view of an open turn, before the turn ends: the state EndTurn will leave, and the moves it has not applied.</summary>
-public sealed record PendingPreview(IReadOnlyDictionary<CellKey, int?> Writes, HeadsState Heads);
