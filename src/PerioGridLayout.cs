@@ -97,7 +97,7 @@ public static class PerioGridLayout
             rows.Add(new(maxillary, null, GridRowKind.Mobility));
 
         // Turned around, the probing row ends up next to the tooth numbers on both sides.
-        if (!towardTeeth)
+        if (towardTeeth)
             rows.Reverse();
 
         return rows;
