@@ -55,7 +55,7 @@ public static class SpokenRun
     /// <summary>The words without fillers ("um", "uh") and the bracketed noise a microphone writes around them.</summary>
     public static string WithoutFillers(string words)
     {
-        var text = Regex.Replace(words ?? "", @"\[[^\]]*\]|\([^)]*\)|<[^>]*>|\*[^*]*\*", " ");
+        var text = Regex.Replace(words, @"\[[^\]]*\]|\([^)]*\)|<[^>]*>|\*[^*]*\*", " ");
         return string.Join(" ", text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)
             .Where(w => !Fillers.Contains(Regex.Replace(w.ToLowerInvariant(), @"[^\p{L}]", ""))));
     }
@@ -71,9 +71,9 @@ public static class SpokenRun
         for (int i = 0; i < tokens.Count; i++)
         {
             string token = tokens[i];
-            if (Regex.IsMatch(token, @"^\d+(-\d+)+$"))
+            if (Regex.IsMatch(token, @"^\d{1,9}(-\d{1,9})+$"))
                 numbers.AddRange(token.Split('-').Select(int.Parse));
-            else if (chartGums && Regex.IsMatch(token, @"^[+-]\d+$"))
+            else if (chartGums && Regex.IsMatch(token, @"^[+-]\d{1,9}$"))
                 numbers.Add(int.Parse(token));
             else if (chartGums && token is "minus" or "negative" or "plus" && NumberAt(tokens, i + 1, out int value, out int used))
             {
@@ -159,7 +159,7 @@ public static class SpokenRun
         {
             if (tokens[i] is "and" or "tooth" or "teeth" or "number" or "numbers" or "is" or "are" or "also")
                 continue;
-            if (Regex.Match(tokens[i], @"^(\d+)-(\d+)$") is { Success: true } range)
+            if (Regex.Match(tokens[i], @"^(\d{1,9})-(\d{1,9})$") is { Success: true } range)
             {
                 if (!AddRange(teeth, int.Parse(range.Groups[1].Value), int.Parse(range.Groups[2].Value)))
                     return null;
@@ -256,7 +256,7 @@ public static class SpokenRun
     /// <summary>Lowercase words without punctuation; digits keep their signs and hyphens, spelled numbers lose theirs.</summary>
     private static List<string> Tokens(string words)
     {
-        var text = (words ?? "").ToLowerInvariant().Replace("'", "").Replace("’", "");
+        var text = words.ToLowerInvariant().Replace("'", "").Replace("’", "");
         text = Regex.Replace(text, @"(?<=\p{L})-(?=\p{L})", " ");
         text = Regex.Replace(text, @"[^\p{L}\p{N}+\-\s]", " ");
         return [.. text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)];
@@ -350,7 +350,7 @@ public static class SpokenRun
         int sign = 1;
         if (kind == "recession" && i < tokens.Count && tokens[i] is "minus" or "negative" or "plus")
             sign = tokens[i++] == "plus" ? 1 : -1;
-        else if (kind == "recession" && i < tokens.Count && Regex.IsMatch(tokens[i], @"^[+-]\d+$"))
+        else if (kind == "recession" && i < tokens.Count && Regex.IsMatch(tokens[i], @"^[+-]\d{1,9}$"))
             (tokens[i], sign) = (tokens[i][1..], tokens[i][0] == '-' ? -1 : 1);
         if (!NumberAt(tokens, i, out int value, out int used))
             return null;
