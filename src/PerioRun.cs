@@ -20,6 +20,9 @@ public static class PerioRun
     /// <summary>The words a rider's site may be besides a site name, each on the run's side.</summary>
     public static IReadOnlyList<string> SiteWords { get; } = ["distal", "mid", "mesial"];
 
+    /// <summary>A chart with nothing on it, for the rules that depend on the tooth and site alone.</summary>
+    private static readonly PerioChart Blank = new();
+
     /// <summary>One thing said in a run.</summary>
     public abstract record Item;
 
@@ -229,9 +232,6 @@ public static class PerioRun
         return ([at], null);
     }
 
-    /// <summary>A chart with nothing on it, for the rules that depend on the tooth and site alone.</summary>
-    private static readonly PerioChart Blank = new();
-
     private static (Position At, CellKey Key) Land(Finding finding, Position cell)
     {
         int tooth = finding.Tooth ?? cell.Tooth;
@@ -240,7 +240,7 @@ public static class PerioRun
         if (finding.Site is { } word)
             site = SitesOf(word, side)[0];
         else if (finding.Field != Field.Furcation)
-            site = tooth == cell.Tooth && finding.Field == Field.Mobility ? cell.Site : Sites.Mid(side);
+            site = Sites.Mid(side);
         else if (tooth == cell.Tooth && PerioRules.FurcationRecordable(tooth, cell.Site))
             site = cell.Site;
         else

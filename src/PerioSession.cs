@@ -827,4 +827,3 @@ public sealed partial class PerioSession
         Full = 2,
     }
 }
-

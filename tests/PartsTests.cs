@@ -469,6 +469,6 @@ public class TextTests
         var report = new PerioTurnReport("k", [], 1, null, ResponseUsage.None.Plus(new(100, 0, 0, 0, 5, 1)), "", LocalRule.TakeBackTooth, LocalRefused: true);
         Assert.Equal("take_back_tooth-refused", report.LocalWord);
         Assert.Equal(new ResponseUsage(100, 0, 0, 0, 5, 1), report.Usage);
-        Assert.Equal("no", report with { Local = null } is { } none ? none.LocalWord : "");
+        Assert.Equal("no", (report with { Local = null }).LocalWord);
     }
 }
