@@ -64,9 +64,10 @@ public static class SpokenRun
     /// The numbers when the words are nothing else ("3 2 3", "three two three", "3-2-3"), else
     /// null. With <paramref name="chartGums"/>, a signed value reads too ("minus 1", "-1", "plus 2").
     /// </summary>
-    public static IReadOnlyList<int>? OnlyNumbers(string words, bool chartGums)
+    public static IReadOnlyList<int>? OnlyNumbers(string words, bool chartGums) => Numbers(Tokens(words), chartGums);
+
+    private static IReadOnlyList<int>? Numbers(IReadOnlyList<string> tokens, bool chartGums)
     {
-        var tokens = Tokens(words);
         var numbers = new List<int>();
         for (int i = 0; i < tokens.Count; i++)
         {
@@ -110,10 +111,12 @@ public static class SpokenRun
     }
 
     /// <summary>The marks when the words are only mark names ("bleeding", "bop and plaque"), else None.</summary>
-    public static Markers OnlyMarks(string words)
+    public static Markers OnlyMarks(string words) => Marks(Tokens(words));
+
+    private static Markers Marks(IEnumerable<string> tokens)
     {
         var marks = Markers.None;
-        foreach (var token in Tokens(words))
+        foreach (var token in tokens)
         {
             if (PerioNames.TryParseMark(token, out var flag))
                 marks |= flag;
@@ -137,11 +140,11 @@ public static class SpokenRun
         if (at < 0)
             return null;
         var after = tokens.Skip(at + length).SkipWhile(t => t is "its" or "thats" or "is").ToList();
-        if (OnlyNumbers(string.Join(" ", after), false) is not { } said)
+        if (Numbers(after, false) is not { } said)
             return null;
         if (at == 0)
             return new Retake(said, said.Count);
-        if (OnlyNumbers(string.Join(" ", tokens.Take(at)), false) is not { } before)
+        if (Numbers([.. tokens.Take(at)], false) is not { } before)
             return null;
         return new Retake([.. before.Take(Math.Max(0, before.Count - said.Count)), .. said], 0);
     }
@@ -189,7 +192,7 @@ public static class SpokenRun
         int start = PassPhrase(tokens);
         if (start == 0)
             return Markers.None;
-        return OnlyMarks(string.Join(" ", tokens.Skip(start)));
+        return Marks(tokens.Skip(start));
     }
 
     /// <summary>The measure a pass names ("full mouth recession", "back to probing", "MGJ"; "kg" is MGJ), else null.</summary>
@@ -211,7 +214,7 @@ public static class SpokenRun
     {
         var tokens = Tokens(words);
         int at = tokens.FindIndex(t => FindingKind(t) is not null);
-        if (at <= 0 || OnlyNumbers(string.Join(" ", tokens.Take(at)), false) is not { } run)
+        if (at <= 0 || Numbers([.. tokens.Take(at)], false) is not { } run)
             return null;
         return ReadFinding(tokens.Skip(at).ToList()) is { Tooth: null } finding ? new RunFinding(run, finding) : null;
     }
@@ -222,7 +225,7 @@ public static class SpokenRun
         var tokens = Tokens(words);
         if (!tokens.Contains("for"))
             return null;
-        return OnlyNumbers(string.Join(" ", tokens.Select(t => t == "for" ? "4" : t)), false);
+        return Numbers([.. tokens.Select(t => t == "for" ? "4" : t)], false);
     }
 
     /// <summary>
