@@ -15,7 +15,7 @@ public sealed record HeadsState(
     Position? Plaque = null,
     Position? Calculus = null,
     Markers? Focus = null,
-    bool PassSinceProbing = false)
+    bool PassSinceProbing = true)
 {
     /// <summary>The four marks, in PerioNames.MarkerFlags order.</summary>
     public static IReadOnlyList<Markers> Marks { get; } = [.. PerioNames.MarkerFlags.Select(m => m.Flag)];

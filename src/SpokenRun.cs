@@ -160,6 +160,9 @@ public static class SpokenRun
         var teeth = new List<int>();
         for (int i = 0; i < tokens.Count; i++)
         {
+            // Numbers that can be depths ("3 2 3, 5 is missing") are not read as teeth.
+            if (tokens[i] is "is" && teeth.Count > 1)
+                return null;
             if (tokens[i] is "and" or "tooth" or "teeth" or "number" or "numbers" or "is" or "are" or "also")
                 continue;
             if (Regex.Match(tokens[i], @"^(\d{1,9})-(\d{1,9})$") is { Success: true } range)
@@ -179,8 +182,9 @@ public static class SpokenRun
                 i += 1 + lastUsed;
                 continue;
             }
-            if (!teeth.Contains(first))
-                teeth.Add(first);
+            if (teeth.Contains(first))
+                return null;
+            teeth.Add(first);
         }
         return teeth.Count > 0 ? teeth : null;
     }

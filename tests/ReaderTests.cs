@@ -71,6 +71,8 @@ public class ReaderTests
         Claims(session, "not present 5-7 and twenty eight", LocalRule.Missing, PerioTools.MarkMissing, """{"teeth":[5,6,7,28]}""");
         Claims(session, "1, 16 are missing", LocalRule.Missing, PerioTools.MarkMissing, """{"teeth":[1,16]}""");
         Assert.Null(LocalCall.Read("missing 33", session));
+        Assert.Null(LocalCall.Read("3 2 3, 5 is missing", session));
+        Assert.Null(LocalCall.Read("3 2 5 is missing", session));
     }
 
     [Fact]
@@ -79,9 +81,13 @@ public class ReaderTests
         var session = new PerioSession();
         Assert.Null(LocalCall.Read("full mouth bleeding", session));
         session = StretchDone();
-        Claims(session, "full mouth bleeding", LocalRule.MarkPass, PerioTools.StreamMarks, """{"type":"bleeding","run":[]}""");
+        var pass = Claims(session, "full mouth bleeding", LocalRule.MarkPass, PerioTools.StreamMarks, """{"type":"bleeding","run":[]}""");
         Claims(session, "back to kg", LocalRule.MeasurePass, PerioTools.SetHead, """{"type":"mgj"}""");
         Assert.Null(LocalCall.Read("for bleeding and plaque", session));
+        session.BeginTurn("pass");
+        Assert.All(PerioTools.ExecuteAll(session, pass.Tool, pass.Calls), o => Assert.True(o.Ok, o.Output));
+        session.EndTurn();
+        Assert.Equal((Markers.Bleeding, new Position(7, Site.DB)), (session.Heads.Focus, session.Heads.Bleeding));
     }
 
     [Fact]

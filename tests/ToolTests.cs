@@ -57,8 +57,8 @@ public class StreamTests
         Call(session, PerioTools.SetHead, """{"type":"recession"}""");
         var lingual = Call(session, PerioTools.Stream, """{"run":[1,2],"side":"lingual"}""");
         Assert.True(lingual.Ok, lingual.Output);
-        Assert.Equal(1, session.Chart.GingivalMargin(16, Site.L));
-        Assert.Equal(2, session.Chart.GingivalMargin(15, Site.L));
+        Assert.Equal(1, session.Chart.GingivalMargin(17, Site.L));
+        Assert.Equal(2, session.Chart.GingivalMargin(18, Site.L));
         Assert.False(Call(session, PerioTools.Stream, """{"run":[2],"tooth":3,"arch":"upper"}""").Ok);
     }
 
