@@ -54,10 +54,10 @@ public static class MissingTeeth
         var marked = Marked(toothInitials, extracted);
         missing.UnionWith(marked);
 
-        // An implant on a tooth extracted or marked as not there is probed all the same,
-        // so it is taken back out.
+        // An implant on a tooth only extracted or marked as not there is probed all the same,
+        // so it is taken back out; the latest exam's skips stay.
         if (implantsProbed)
-            missing.ExceptWith(implants.Where(marked.Contains));
+            missing.ExceptWith(implants.Where(marked.Contains).Except(LatestSkips(latestExamRows)));
 
         return missing;
     }

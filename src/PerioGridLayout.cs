@@ -46,8 +46,8 @@ public static class PerioGridLayout
     /// The last column before the midline: eight teeth of three sites each.
     public const int MidlineAfterColumn = 23;
 
-    /// The rows of an arch: one side's band, the tooth numbers, then the other
-    /// side's band turned around, so both bands meet the numbers alike.
+    /// The rows of an arch: one side's band turned around, the tooth numbers, then
+    /// the other side's band, so both bands meet the numbers alike.
     public static IReadOnlyList<GridRow> Rows(bool maxillary, int history)
     {
         // Facial is the band above the tooth numbers on the upper arch and below them on the

@@ -124,7 +124,8 @@ public static class PerioRun
         }
         bool isMark = item.ContainsKey("mark");
         string[] keys = isMark ? ["mark", "site", "tooth"] : ["finding", "value", "site", "tooth"];
-        if (item.Select(kv => kv.Key).FirstOrDefault(k => !keys.Contains(k)) is { } unknown)
+        string? unknown = item.Select(kv => kv.Key).FirstOrDefault(k => !keys.Contains(k));
+        if (unknown is not null || !isMark && !item.ContainsKey("finding"))
         {
             why = isMark || item.ContainsKey("finding")
                 ? $"has no field named {unknown}; its fields are {string.Join(", ", keys)}."

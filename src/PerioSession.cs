@@ -310,6 +310,11 @@ public sealed partial class PerioSession
                 case OutsideAction.Click c:
                     heads = heads.With(c.Measure, c.Position) with { Active = c.Measure };
                     break;
+                case OutsideAction.MarkAtHead pma when MarkTarget(heads, writes) is { } pmAt:
+                    var markKey = new CellKey(pmAt.Tooth, Field.Markers, pmAt.Site);
+                    var marked = writes.TryGetValue(markKey, out var pmk) ? (Markers)(pmk ?? 0) : Chart.MarkersAt(pmAt.Tooth, pmAt.Site);
+                    writes[markKey] = (int)(marked ^ pma.Flag);
+                    break;
                 case OutsideAction.ClearBeforeMarkBox when heads.Focus is { } cmk && Step(Measure.Probing, heads.OfMark(cmk), -1) is { } at:
                     var clearKey = new CellKey(at.Tooth, Field.Markers, at.Site);
                     // An earlier queued write to the same marker cell wins over the chart, so
@@ -476,7 +481,7 @@ public sealed partial class PerioSession
 
             case OutsideAction.MarkAtHead ma:
             {
-                if (MarkTarget() is not { } markAt)
+                if (MarkTarget(_heads) is not { } markAt)
                     return new OutsideResult(action, false, [], new Refusal(
                         "There is no probing depth at the head or just before it to mark.",
                         "Type the depth first, then the mark."));
@@ -771,13 +776,15 @@ public sealed partial class PerioSession
         return next >= 0 && next < path.Count ? path[next] : null;
     }
 
-    private Position? MarkTarget()
+    private Position? MarkTarget(HeadsState heads, IReadOnlyDictionary<CellKey, int?>? queued = null)
     {
+        // A value queued for the cell stands in for the chart's.
+        bool Holds(CellKey key) => queued is not null && queued.TryGetValue(key, out var value) ? value is not null : HasValue(key);
         // The mark goes on the head's own site when it holds a depth, else on the site just
         // before, which is the one usually probed last.
-        if (_heads.Probing is { } at && HasValue(new CellKey(at.Tooth, Field.Probing, at.Site)))
+        if (heads.Probing is { } at && Holds(new CellKey(at.Tooth, Field.Probing, at.Site)))
             return at;
-        if (Step(Measure.Probing, _heads.Probing, -1) is { } before && HasValue(new CellKey(before.Tooth, Field.Probing, before.Site)))
+        if (Step(Measure.Probing, heads.Probing, -1) is { } before && Holds(new CellKey(before.Tooth, Field.Probing, before.Site)))
             return before;
         return null;
     }

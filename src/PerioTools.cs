@@ -703,7 +703,7 @@ public static class PerioTools
                 {
                     // Overwrite, and any name not in the schema, add no aim. The tooth itself was
                     // added above.
-                    if (fieldName == "tooth" || !UpdateFields.Contains(fieldName))
+                    if (fieldName is "tooth" or Overwrite || !UpdateFields.Contains(fieldName))
                     {
                         continue;
                     }
@@ -892,7 +892,7 @@ public static class PerioTools
             }
             foreach (var (key, value) in args)
             {
-                if (key == "tooth")
+                if (key == "tooth" || key == Overwrite && value is JsonValue overwrite && overwrite.TryGetValue<bool>(out _))
                 {
                     continue;
                 }

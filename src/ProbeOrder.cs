@@ -193,6 +193,9 @@ public sealed record ProbeOrderPreset(string Name, string Label, ProbeOrder Orde
 /// </summary>
 public sealed class ProbeOrderJsonConverter : JsonConverter<ProbeOrder>
 {
+    /// <summary>A JSON null reaches Read, which refuses it.</summary>
+    public override bool HandleNull => true;
+
     public override ProbeOrder Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         // Any non-string token, including JSON null, is rejected rather than mapped to null.
@@ -204,7 +207,7 @@ public sealed class ProbeOrderJsonConverter : JsonConverter<ProbeOrder>
         return order;
     }
 
-    public override void Write(Utf8JsonWriter writer, ProbeOrder value, JsonSerializerOptions options) => writer.WriteStringValue(value.Code);
+    public override void Write(Utf8JsonWriter writer, ProbeOrder value, JsonSerializerOptions options) => writer.WriteStringValue(value?.Code);
 }
 
 /// <summary>

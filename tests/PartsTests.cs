@@ -109,6 +109,7 @@ public class MissingTeethTests
         var missing = MissingTeeth.Load([("30", " missing "), ("31", "Watch"), ("40", "Missing")], skips, Procedures);
         Assert.Equal(new[] { 1, 19, 30 }, missing.Order());
         Assert.Equal(new[] { 1 }, MissingTeeth.Load([("30", "Missing")], skips, Procedures, alwaysSkipMissing: false));
+        Assert.Equal(new[] { 3, 19 }, MissingTeeth.Load([], [new PerioMeasureRow("SkipTooth", 3, 1, -1, -1, -1, -1, -1, -1)], Procedures).Order());
         Assert.Equal(new[] { 3, 19 }, MissingTeeth.FromProcedures(Procedures, implantsProbed: false).Order());
         Assert.Equal(new[] { 19 }, MissingTeeth.FromProcedures(Procedures));
     }
@@ -324,6 +325,8 @@ public class ProbeOrderTests
         Assert.Equal(settings, JsonSerializer.Deserialize<PerioSettings>(json));
         Assert.Equal(ProbeOrder.MaxillaryFirst, JsonSerializer.Deserialize<ProbeOrder>("\"maxillary_first\""));
         Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<ProbeOrder>("3"));
+        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<ProbeOrder>("null"));
+        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<PerioSettings>("""{"Order":null}"""));
     }
 
     [Fact]
@@ -391,6 +394,15 @@ public class OutsideTests
         Assert.Equal(4, Depth(session, 1, Site.DB));
         Assert.Equal(new Position(3, Site.DB), session.ActiveHead);
         Assert.Equal("typed,click", (string)Json(PerioText.OutsideChange(session, results)!)["source"]!);
+
+        session = new PerioSession();
+        Call(session, PerioTools.Stream, """{"run":[4,3]}""");
+        session.BeginTurn("marked");
+        session.Outside(new OutsideAction.TypeAtHead(Measure.Probing, 5));
+        session.Outside(new OutsideAction.MarkAtHead(Markers.Plaque));
+        Assert.Equal((int)Markers.Plaque, session.Preview().Values[new CellKey(1, Field.Markers, Site.MB)]);
+        session.EndTurn();
+        Assert.Equal(Markers.Plaque, session.Chart.MarkersAt(1, Site.MB));
     }
 
     [Fact]

@@ -59,7 +59,9 @@ public class ReaderTests
         Claims(session, "3 2 4, actually 3", LocalRule.TakeBackRun, PerioTools.Stream, """{"run":[3,2,3]}""");
         Call(session, PerioTools.Stream, """{"run":[4,3,5]}""");
         var call = Claims(session, "sorry, it's 3 2 4", LocalRule.TakeBackTooth, PerioTools.Update, """{"tooth":1,"probing":{"DB":3,"B":2,"MB":4},"overwrite":true}""");
-        Assert.True(Call(session, call.Tool, call.Arguments.ToJsonString()).Ok);
+        var corrected = Call(session, call.Tool, call.Arguments.ToJsonString());
+        Assert.True(corrected.Ok);
+        Assert.True(corrected.Target!.Aims.SetEquals(["1", "1 probing", "1 probing DB", "1 probing B", "1 probing MB", "1 probing n=1", "1 probing n=2", "1 probing n=3"]));
         Assert.Equal(4, Depth(session, 1, Site.MB));
         Assert.Null(LocalCall.Read("make that 3 2 4 5", session));
     }

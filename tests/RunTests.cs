@@ -14,6 +14,7 @@ public class RunTests
     [InlineData("""{"run":[{"finding":"furcation","value":1,"site":"top"}]}""", false, "has a site that is none")]
     [InlineData("""{"run":[{"finding":"furcation"}]}""", false, "needs value")]
     [InlineData("""{"run":[{"finding":"pocket","value":1}]}""", false, "names a finding that is none")]
+    [InlineData("""{"run":[{"value":1}]}""", false, "is neither a mark")]
     [InlineData("""{"run":[{"mark":"plaque","tooth":33}]}""", false, "tooth that is not a number from 1 to 32")]
     [InlineData("""{"run":3}""", false, "run must be a list")]
     public void WhatDoesNotReadSaysWhatToSend(string json, bool answers, string why)
