@@ -1,5 +1,7 @@
 // Reads one turn per line from standard input, as a host program would: a tool name followed by
 // JSON arguments is a model's call; any other line is spoken words for the deterministic reader.
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using BrideTro.Perio;
 
 var session = new PerioSession();
@@ -16,7 +18,14 @@ while ((line = Console.ReadLine()) is not null)
     IReadOnlyList<ToolOutcome> outcomes;
     if (PerioTools.Names.Contains(parts[0]))
     {
-        outcomes = [PerioTools.Execute(session, parts[0], parts.Length > 1 ? parts[1] : "")];
+        string arguments = parts.Length > 1 ? parts[1] : "";
+        // A model's update_perio is relayed as a host does: marks said on a side the tooth is not
+        // charted on go to the side being charted, and the output says so.
+        JsonObject? call = null;
+        try { call = JsonNode.Parse(arguments) as JsonObject; } catch (JsonException) { }
+        var placed = parts[0] == PerioTools.Update && call is not null ? PerioTools.PlaceMarks(session, call) : null;
+        var outcome = PerioTools.Execute(session, parts[0], placed?.Args.ToJsonString() ?? arguments);
+        outcomes = [placed is { } moved && outcome.Ok ? outcome with { Output = PerioText.Placed(outcome.Output, moved.Side) } : outcome];
     }
     else if (LocalCall.Read(line, session, out _, previous) is { } call)
     {
@@ -33,6 +42,8 @@ while ((line = Console.ReadLine()) is not null)
         Console.WriteLine($"  {outcome.Name}: {outcome.Output}");
         if (outcome.Say is not null)
             Console.WriteLine($"  clinician: {outcome.Say}");
+        foreach (var skipped in outcome.Skipped ?? [])
+            Console.WriteLine($"  clinician: {skipped.Say}");
     }
     session.EndTurn();
     previous = line;
