@@ -283,6 +283,9 @@ public sealed partial class PerioSession
     {
         var heads = _heads;
         var writes = new Dictionary<CellKey, int?>();
+        // An earlier queued write to the same marker cell wins over the chart, so several queued
+        // mark actions build on one another the same way they will when applied.
+        Markers MarksSoFar(CellKey key) => writes.TryGetValue(key, out var queued) ? (Markers)(queued ?? 0) : Chart.MarkersAt(key.Tooth, key.Site);
         foreach (var action in _pending)
         {
             // Settings can change the path and reseat the heads, so what follows a settings edit
@@ -312,21 +315,16 @@ public sealed partial class PerioSession
                     break;
                 case OutsideAction.MarkAtHead pma when MarkTarget(heads, writes) is { } pmAt:
                     var markKey = new CellKey(pmAt.Tooth, Field.Markers, pmAt.Site);
-                    var marked = writes.TryGetValue(markKey, out var pmk) ? (Markers)(pmk ?? 0) : Chart.MarkersAt(pmAt.Tooth, pmAt.Site);
-                    writes[markKey] = (int)(marked ^ pma.Flag);
+                    writes[markKey] = (int)(MarksSoFar(markKey) ^ pma.Flag);
                     break;
                 case OutsideAction.ClearBeforeMarkBox when heads.Focus is { } cmk && Step(Measure.Probing, heads.OfMark(cmk), -1) is { } at:
                     var clearKey = new CellKey(at.Tooth, Field.Markers, at.Site);
-                    // An earlier queued write to the same marker cell wins over the chart, so
-                    // several queued mark actions build on one another the same way they will when
-                    // applied.
-                    var cleared = writes.TryGetValue(clearKey, out var pcm) ? (Markers)(pcm ?? 0) : Chart.MarkersAt(at.Tooth, at.Site);
-                    writes[clearKey] = (int)(cleared & ~cmk);
+                    writes[clearKey] = (int)(MarksSoFar(clearKey) & ~cmk);
                     heads = heads.WithMark(cmk, at);
                     break;
                 case OutsideAction.AnswerAtMark pam when heads.Focus is { } mk && heads.OfMark(mk) is { } markAt:
                     var answerKey = new CellKey(markAt.Tooth, Field.Markers, markAt.Site);
-                    var already = writes.TryGetValue(answerKey, out var pk) ? (Markers)(pk ?? 0) : Chart.MarkersAt(markAt.Tooth, markAt.Site);
+                    var already = MarksSoFar(answerKey);
                     writes[answerKey] = (int)(pam.Yes ? already | mk : already & ~mk);
                     heads = heads.WithMark(mk, Step(Measure.Probing, markAt, 1));
                     // Stepping past the end of the probing path drops the focus, as Normalize does
