@@ -310,7 +310,8 @@ public sealed partial class PerioSession
                     writes[new CellKey(at.Tooth, Measures.FieldOf(cb.Measure), at.Site)] = null;
                     heads = heads.With(cb.Measure, at) with { Active = cb.Measure };
                     break;
-                case OutsideAction.Click c:
+                // A click the session would refuse leaves the heads where they are.
+                case OutsideAction.Click c when WhyNotAStop(c.Measure, c.Position) is null:
                     heads = heads.With(c.Measure, c.Position) with { Active = c.Measure };
                     break;
                 case OutsideAction.MarkAtHead pma when MarkTarget(heads, writes) is { } pmAt:

@@ -1482,7 +1482,7 @@ public static class PerioTools
         {
             // The first refused or unconfirmed call fails the whole batch before anything is
             // written.
-            var refused = UpdateWrites(session, call, out _, out var writes, out _);
+            var refused = UpdateWrites(session, call, out _, out var writes, out _, [.. batches.SelectMany(b => b.Writes)]);
             if (refused is not null)
             {
                 return [refused];
@@ -1579,11 +1579,11 @@ public static class PerioTools
 
     /// <summary>
     /// Turns an update into cell writes without writing them. Returns a refusal, or null with
-    /// writes filled in. Marks are folded per site into one Markers value, built from the chart and
-    /// from earlier marks in this call, so several marks on one site make one write. Sites touched
-    /// for the mark in focus are collected for BoxPast.
+    /// writes filled in. Marks are folded per site into one Markers value, built from the chart,
+    /// from the earlier writes of a batch, and from earlier marks in this call, so several marks on
+    /// one site make one write. Sites touched for the mark in focus are collected for BoxPast.
     /// </summary>
-    private static ToolOutcome? UpdateWrites(PerioSession session, JsonObject args, out int tooth, out List<(CellKey Key, int? Value)> writes, out List<Site> focusedSites)
+    private static ToolOutcome? UpdateWrites(PerioSession session, JsonObject args, out int tooth, out List<(CellKey Key, int? Value)> writes, out List<Site> focusedSites, IReadOnlyList<(CellKey Key, int? Value)>? earlier = null)
     {
         writes = [];
         focusedSites = [];
@@ -1659,8 +1659,11 @@ public static class PerioTools
                     return Fail(Update, markName + " " + siteName + " must be true or false.");
                 }
                 // A second mark on the same site starts from the pending value, not the chart, or
-                // it would drop the first mark set in this call.
-                var was = markers.TryGetValue(site, out var pending) ? pending : session.Chart.MarkersAt(tooth, site);
+                // it would drop the first mark set in this call or an earlier call of the batch.
+                var cell = new CellKey(tooth, Field.Markers, site);
+                var was = markers.TryGetValue(site, out var pending) ? pending
+                    : earlier?.LastOrDefault(w => w.Key == cell).Value is int queued ? (Markers)queued
+                    : session.Chart.MarkersAt(tooth, site);
                 markers[site] = on ? was | mark : was & ~mark;
                 if (session.Heads.Focus == mark)
                 {

@@ -158,7 +158,9 @@ public class CommandTests
         session.BeginTurn("batch");
         var batch = PerioTools.ExecuteAll(session, PerioTools.Update, [Json("""{"tooth":3,"plaque":{"B":true}}"""), Json("""{"tooth":5,"plaque":{"L":true}}""")]);
         var refused = PerioTools.ExecuteAll(session, PerioTools.Update, [Json("""{"tooth":3,"calculus":{"B":true}}"""), Json("""{"tooth":40,"plaque":{"L":true}}""")]);
+        PerioTools.ExecuteAll(session, PerioTools.Update, [Json("""{"tooth":6,"plaque":{"B":true}}"""), Json("""{"tooth":6,"calculus":{"B":true}}""")]);
         session.EndTurn();
+        Assert.Equal(Markers.Plaque | Markers.Calculus, session.Chart.MarkersAt(6, Site.B));
         Assert.Equal(2, batch.Count);
         Assert.All(batch, o => Assert.Single(o.Changes));
         Assert.Equal(Markers.Plaque, session.Chart.MarkersAt(5, Site.L));
