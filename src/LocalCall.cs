@@ -107,12 +107,12 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
         if (marks != Markers.None && exam.RunLead is { } lead && exam.Heads.Focus == null)
         {
             // A bare mark lands on the run's lead cell.
-            JsonObject word = new JsonObject { ["tooth"] = lead.Tooth };
+            JsonObject arguments = new JsonObject { ["tooth"] = lead.Tooth };
             // Every flag the words carried gets its own key, each holding the lead's single site
             // set to true.
             foreach (var (name, flag) in PerioNames.MarkerFlags.Where(m => marks.HasFlag(m.Flag)))
-                word[name] = new JsonObject { [Sites.Name(lead.Site)] = true };
-            return new LocalCall(LocalRule.MarkWord, "update_perio", word);
+                arguments[name] = new JsonObject { [Sites.Name(lead.Site)] = true };
+            return new LocalCall(LocalRule.MarkWord, "update_perio", arguments);
         }
 
         if (SpokenRun.Corrected(words) is { } retake && exam.ActiveMeasure == Measure.Probing
@@ -129,10 +129,10 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
             if (retake.NumberHeard == retake.Run.Count && exam.LastProbed(retake.NumberHeard) is { } span
                 && span.Select(s => s.Tooth).Distinct().Count() == 1)
             {
-                var word = new JsonObject();
-                for (var i = 0; i < span.Count; i++) word[Sites.Name(span[i].Site)] = retake.Run[i];
+                var depths = new JsonObject();
+                for (var i = 0; i < span.Count; i++) depths[Sites.Name(span[i].Site)] = retake.Run[i];
                 return new LocalCall(LocalRule.TakeBackTooth, "update_perio",
-                    new JsonObject { ["tooth"] = span[0].Tooth, ["probing"] = word, ["overwrite"] = true });
+                    new JsonObject { ["tooth"] = span[0].Tooth, ["probing"] = depths, ["overwrite"] = true });
             }
 
             // A correction that fits neither shape stops here and goes to the model; it never
@@ -164,11 +164,11 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
         // The 'full mouth' is optional; the measure name alone reads the same pass
         // (a dentist says 'mobility', hears nothing, and says it again). Refused
         // while a dictated run is in flight.
-        if (SpokenRun.ForMeasure(words) is { } pending && exam.Heads.Focus == null && StretchEnded(exam))
+        if (SpokenRun.ForMeasure(words) is { } measure && exam.Heads.Focus == null && StretchEnded(exam))
         {
             // Also refused while a focus is set or before any run has been said, the same guard as
             // the marker pass.
-            return new LocalCall(LocalRule.MeasurePass, "set_head", new JsonObject { ["type"] = PerioNames.Of(pending) });
+            return new LocalCall(LocalRule.MeasurePass, "set_head", new JsonObject { ["type"] = PerioNames.Of(measure) });
         }
 
         if (probing)
@@ -180,10 +180,10 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
 
             // A head value and its measure's finding in one breath — 'four, furcation 1' —
             // the run's number closes the turn and the finding rides on that cell.
-            if (SpokenRun.RunThenFinding(words) is { } turned)
+            if (SpokenRun.RunThenFinding(words) is { } runFinding)
                 return new LocalCall(LocalRule.RunFinding, "stream_perio", new JsonObject
                 {
-                    ["run"] = new JsonArray(turned.Run.Select(v => (JsonNode?)v).Concat(new JsonNode?[] { Rider(turned.Then) }).ToArray()),
+                    ["run"] = new JsonArray(runFinding.Run.Select(v => (JsonNode?)v).Concat(new JsonNode?[] { Rider(runFinding.Then) }).ToArray()),
                 });
 
             // A measure's own numbers get a marked table: which teeth, which numbers,
@@ -191,8 +191,8 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
             // The reading must mean what the stream's 'for 4' means, so it applies only
             // when the run's last cell closes the current probing stretch; otherwise
             // the words stay with the model.
-            if (SpokenRun.WithForAsFour(words) is { } aim && EndsOnTooth(exam, aim.Count))
-                return new LocalCall(LocalRule.ForFour, "stream_perio", new JsonObject { ["run"] = Numbers(aim) });
+            if (SpokenRun.WithForAsFour(words) is { } numbers && EndsOnTooth(exam, numbers.Count))
+                return new LocalCall(LocalRule.ForFour, "stream_perio", new JsonObject { ["run"] = Numbers(numbers) });
 
             // Clauses that read but fail the site checks return null here and move on to the carry
             // rule below.
@@ -203,8 +203,8 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
             // that says a mark or names a side is a new mark, not a continuation.
             if (previous != null && !SpokenRun.SaysMark(words) && !SpokenRun.NamesSide(words)
                 && SpokenRun.MarkSitesAfter(SpokenRun.WithoutFillers(previous), words) is { } carried
-                && MarkSitesCall(carried, exam) is { } next)
-                return next with { Rule = LocalRule.MarkCarry };
+                && MarkSitesCall(carried, exam) is { } carriedCall)
+                return carriedCall with { Rule = LocalRule.MarkCarry };
         }
 
         var answers = SpokenRun.Answers(words);
@@ -223,9 +223,9 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
     // DTO needs it typed the same way the model's emission carries it.
     private static JsonObject Rider(SpokenRun.SpokenFinding finding)
     {
-        var word = new JsonObject { ["finding"] = finding.Kind, ["value"] = finding.Value };
-        if (finding.Site is { } named) word["site"] = named;
-        return word;
+        var rider = new JsonObject { ["finding"] = finding.Kind, ["value"] = finding.Value };
+        if (finding.Site is { } named) rider["site"] = named;
+        return rider;
     }
 
     /// <summary>A recorded grade. The tooth comes from the words, then a tooth already said,
@@ -255,11 +255,11 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
         // sitting in the chart as a bare number no probe ever graded.
         if (PerioRun.Intended(new(said.Kind, field, said.Value, said.Site, null), cell) is not ([var onlyCell], null))
             return null;
-        var word = new JsonObject { ["tooth"] = onlyCell.Tooth };
+        var arguments = new JsonObject { ["tooth"] = onlyCell.Tooth };
         // Mobility is one value per tooth, so it is written bare; every other finding is keyed by
         // the settled cell's site.
-        word[said.Kind] = field == Field.Mobility ? said.Value : new JsonObject { [Sites.Name(onlyCell.Site)] = said.Value };
-        return new LocalCall(LocalRule.Finding, "update_perio", word);
+        arguments[said.Kind] = field == Field.Mobility ? said.Value : new JsonObject { [Sites.Name(onlyCell.Site)] = said.Value };
+        return new LocalCall(LocalRule.Finding, "update_perio", arguments);
     }
 
     private static JsonArray Numbers(IEnumerable<int> run) => new(run.Select(v => (JsonNode?)v).ToArray());
@@ -317,7 +317,7 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
         var calls = new List<JsonObject>();
         foreach (var tooth in teeth)
         {
-            var word = new JsonObject { ["tooth"] = tooth };
+            var arguments = new JsonObject { ["tooth"] = tooth };
             // One key per marker that has at least one site on this tooth; markers with no site
             // are left out.
             foreach (var (name, flag) in PerioNames.MarkerFlags)
@@ -327,9 +327,9 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
                 if (sites.Count == 0) continue;
                 var flags = new JsonObject();
                 foreach (var site in sites) flags[Sites.Name(site)] = true;
-                word[name] = flags;
+                arguments[name] = flags;
             }
-            calls.Add(word);
+            calls.Add(arguments);
         }
         return new LocalCall(LocalRule.MarkSites, "update_perio", calls);
     }

@@ -11,9 +11,9 @@ public static class PerioCalculations {
     public static int? Cal(PerioChart chart, int tooth, Site site) {
         // If either reading is absent the site has no CAL and so never counts as red. Example:
         // probing 5 and margin 2 give 7.
-        if (chart.Probing(tooth, site) is not int probing || chart.GingivalMargin(tooth, site) is not int mgj) return null;
+        if (chart.Probing(tooth, site) is not int probing || chart.GingivalMargin(tooth, site) is not int margin) return null;
 
-        int cal = probing + mgj;
+        int cal = probing + margin;
         return cal;
     }
 

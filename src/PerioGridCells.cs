@@ -53,8 +53,8 @@ public static class PerioGridCells
 
         // The first earlier chart with a figure wins, so earlier must be ordered newest first for
         // the most recent reading to show.
-        foreach (var plays in earlier)
-            if (Value(row, column, plays) is { } value)
+        foreach (var earlierChart in earlier)
+            if (Value(row, column, earlierChart) is { } value)
                 return (value, true);
 
         return null;

@@ -76,8 +76,8 @@ public static class PerioGridLayout
             new(maxillary, side, GridRowKind.Probing),
         };
 
-        for (var play = 0; play < history; play++)
-            rows.Add(new(maxillary, side, GridRowKind.History, play));
+        for (var index = 0; index < history; index++)
+            rows.Add(new(maxillary, side, GridRowKind.History, index));
 
         // Attached gingiva is worked out from the MGJ, so the two rows come
         // together, and only where the MGJ is recorded at all.

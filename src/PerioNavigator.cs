@@ -41,10 +41,10 @@ public static class PerioNavigator
     /// </summary>
     public static IReadOnlyList<Position> FullPath(Measure measure, PerioSettings settings)
     {
-        var sides = settings.Order.Passes;
+        var passes = settings.Order.Passes;
         // The capacity is 32 teeth times 6 sites, the most the exam can have.
         var positions = new List<Position>(192);
-        foreach (var pass in sides)
+        foreach (var pass in passes)
         {
             foreach (var tooth in pass.Teeth)
             {
@@ -232,12 +232,12 @@ public static class PerioNavigator
         {
             return null;
         }
-        var jaw = Teeth.IsMaxillary(head.Tooth);
+        var maxillary = Teeth.IsMaxillary(head.Tooth);
         var side = Sites.SideOf(head.Site);
 
         // Only stops on the same side of the same arch.
         for (int i = at; i < path.Count && Sites.SideOf(path[i].Site) == side
-            && Teeth.IsMaxillary(path[i].Tooth) == jaw; i++)
+            && Teeth.IsMaxillary(path[i].Tooth) == maxillary; i++)
         {
             if (path[i].Tooth == tooth)
             {
@@ -276,11 +276,11 @@ public static class PerioNavigator
         {
             return null;
         }
-        var order = settings.Order.Passes;
+        var passes = settings.Order.Passes;
         // Later passes only.
-        for (var i = order.ToList().IndexOf(PassOf(settings.Order, head.Tooth, Sites.SideOf(head.Site))) + 1; i < order.Count; i++)
+        for (var i = passes.ToList().IndexOf(PassOf(settings.Order, head.Tooth, Sites.SideOf(head.Site))) + 1; i < passes.Count; i++)
         {
-            var pass = order[i];
+            var pass = passes[i];
             if (!pass.Teeth.Contains(tooth))
             {
                 continue;

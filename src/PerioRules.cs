@@ -98,7 +98,7 @@ public static class PerioRules
                        FurcationRefusal(tooth)),
             Field.Markers when value is not (null or (>= 0 and <= 15))
                 => new Refusal("Marker flags must be between 0 and 15.", SayItAgain),
-            _ => value is { } twin && (twin < Lowest(key.Field) || twin > MaxMm)
+            _ => value is { } given && (given < Lowest(key.Field) || given > MaxMm)
                 ? new Refusal(
                       $"{What(key.Field)} run from {Lowest(key.Field)} to {MaxMm}; {value} is out of range. " +
                       "Nothing was written. Tell the clinician to say the value again. " +

@@ -314,23 +314,23 @@ public sealed partial class PerioSession
                 case OutsideAction.Click c when WhyNotAStop(c.Measure, c.Position) is null:
                     heads = heads.With(c.Measure, c.Position) with { Active = c.Measure };
                     break;
-                case OutsideAction.MarkAtHead pma when MarkTarget(heads, writes) is { } pmAt:
-                    var markKey = new CellKey(pmAt.Tooth, Field.Markers, pmAt.Site);
-                    writes[markKey] = (int)(MarksSoFar(markKey) ^ pma.Flag);
+                case OutsideAction.MarkAtHead ma when MarkTarget(heads, writes) is { } markAt:
+                    var markKey = new CellKey(markAt.Tooth, Field.Markers, markAt.Site);
+                    writes[markKey] = (int)(MarksSoFar(markKey) ^ ma.Flag);
                     break;
-                case OutsideAction.ClearBeforeMarkBox when heads.Focus is { } cmk && Step(Measure.Probing, heads.OfMark(cmk), -1) is { } at:
+                case OutsideAction.ClearBeforeMarkBox when heads.Focus is { } focus && Step(Measure.Probing, heads.OfMark(focus), -1) is { } at:
                     var clearKey = new CellKey(at.Tooth, Field.Markers, at.Site);
-                    writes[clearKey] = (int)(MarksSoFar(clearKey) & ~cmk);
-                    heads = heads.WithMark(cmk, at);
+                    writes[clearKey] = (int)(MarksSoFar(clearKey) & ~focus);
+                    heads = heads.WithMark(focus, at);
                     break;
-                case OutsideAction.AnswerAtMark pam when heads.Focus is { } mk && heads.OfMark(mk) is { } markAt:
+                case OutsideAction.AnswerAtMark pa when heads.Focus is { } focus && heads.OfMark(focus) is { } markAt:
                     var answerKey = new CellKey(markAt.Tooth, Field.Markers, markAt.Site);
                     var already = MarksSoFar(answerKey);
-                    writes[answerKey] = (int)(pam.Yes ? already | mk : already & ~mk);
-                    heads = heads.WithMark(mk, Step(Measure.Probing, markAt, 1));
+                    writes[answerKey] = (int)(pa.Yes ? already | focus : already & ~focus);
+                    heads = heads.WithMark(focus, Step(Measure.Probing, markAt, 1));
                     // Stepping past the end of the probing path drops the focus, as Normalize does
                     // when the actions are applied.
-                    if (heads.OfMark(mk) is null)
+                    if (heads.OfMark(focus) is null)
                         heads = heads.Unfocused;
                     break;
             }
@@ -495,14 +495,14 @@ public sealed partial class PerioSession
 
             case OutsideAction.ClearBeforeMarkBox:
             {
-                if (_heads.Focus is not { } at2Mark || Step(Measure.Probing, _heads.OfMark(at2Mark), -1) is not { } markAt2)
+                if (_heads.Focus is not { } focus || Step(Measure.Probing, _heads.OfMark(focus), -1) is not { } markAt)
                     return new OutsideResult(action, false, [], null);
-                var markKey2 = new CellKey(markAt2.Tooth, Field.Markers, markAt2.Site);
-                int markValue2 = (int)Chart.MarkersAt(markAt2.Tooth, markAt2.Site) & ~(int)at2Mark;
-                if (PerioRules.Check(Chart, markKey2, markValue2) is { } refusal)
+                var markKey = new CellKey(markAt.Tooth, Field.Markers, markAt.Site);
+                int markValue = (int)Chart.MarkersAt(markAt.Tooth, markAt.Site) & ~(int)focus;
+                if (PerioRules.Check(Chart, markKey, markValue) is { } refusal)
                     return new OutsideResult(action, false, [], refusal);
-                var wrote = Write(markKey2, markValue2, stampUnchanged: true);
-                _heads = Normalize(_heads.WithMark(at2Mark, markAt2));
+                var wrote = Write(markKey, markValue, stampUnchanged: true);
+                _heads = Normalize(_heads.WithMark(focus, markAt));
                 return new OutsideResult(action, false, wrote is null ? [] : [wrote], null);
             }
 
@@ -514,15 +514,15 @@ public sealed partial class PerioSession
                 return new OutsideResult(action, false, [], null);
             }
 
-            case OutsideAction.AnswerAtMark pa when _heads.Focus is { } patMk && _heads.OfMark(patMk) is { } patCell:
+            case OutsideAction.AnswerAtMark pa when _heads.Focus is { } focus && _heads.OfMark(focus) is { } markAt:
             {
-                var patKey = new CellKey(patCell.Tooth, Field.Markers, patCell.Site);
-                var already = Chart.MarkersAt(patCell.Tooth, patCell.Site);
-                int val = pa.Yes ? (int)already | (int)patMk : (int)already & ~(int)patMk;
-                if (PerioRules.Check(Chart, patKey, val) is { } refusal)
+                var markKey = new CellKey(markAt.Tooth, Field.Markers, markAt.Site);
+                var already = Chart.MarkersAt(markAt.Tooth, markAt.Site);
+                int markValue = pa.Yes ? (int)already | (int)focus : (int)already & ~(int)focus;
+                if (PerioRules.Check(Chart, markKey, markValue) is { } refusal)
                     return new OutsideResult(action, false, [], refusal);
-                var wrote = Write(patKey, val, stampUnchanged: true);
-                _heads = Normalize(_heads.WithMark(patMk, Step(Measure.Probing, patCell, 1)));
+                var wrote = Write(markKey, markValue, stampUnchanged: true);
+                _heads = Normalize(_heads.WithMark(focus, Step(Measure.Probing, markAt, 1)));
                 return new OutsideResult(action, false, wrote is null ? [] : [wrote], null);
             }
 

@@ -57,8 +57,8 @@ public static class PerioTools
     private static readonly string[] UpdateFields =
     [
         "tooth", Overwrite,
-        .. PerioNames.SiteValues.Select(v => v.Item1),
-        .. PerioNames.MarkerFlags.Select(m => m.Item1),
+        .. PerioNames.SiteValues.Select(v => v.Name),
+        .. PerioNames.MarkerFlags.Select(m => m.Name),
         "mobility",
     ];
 
@@ -136,7 +136,7 @@ public static class PerioTools
                     ["what"] = new JsonObject
                     {
                         ["type"] = "string",
-                        ["enum"] = new JsonArray(PerioKindNames.Names.Select(n => (JsonNode)n.Item1)
+                        ["enum"] = new JsonArray(PerioKindNames.Names.Select(n => (JsonNode)n.Name)
                             .Append((JsonNode)"all")
                             .ToArray()),
                     },
@@ -188,7 +188,7 @@ public static class PerioTools
                     ["type"] = new JsonObject
                     {
                         ["type"] = "string",
-                        ["enum"] = new JsonArray(PerioNames.MarkerFlags.Select(m => (JsonNode)m.Item1).ToArray()),
+                        ["enum"] = new JsonArray(PerioNames.MarkerFlags.Select(m => (JsonNode)m.Name).ToArray()),
                     },
                     ["tooth"] = ToothSchema(),
                     ["side"] = SideSchema(),
@@ -266,7 +266,7 @@ public static class PerioTools
                 ["mark"] = new JsonObject
                 {
                     ["type"] = "string",
-                    ["enum"] = new JsonArray(PerioNames.MarkerFlags.Select(m => (JsonNode)m.Item1).ToArray()),
+                    ["enum"] = new JsonArray(PerioNames.MarkerFlags.Select(m => (JsonNode)m.Name).ToArray()),
                 },
                 ["site"] = RiderSiteSchema(
                     "Only when the clinician names one: distal, mesial or mid on the side of the number or answer before it, or the exact site when the clinician names its side too (\"distolingual\" DL); otherwise that number's or answer's own site."),
@@ -287,7 +287,7 @@ public static class PerioTools
                 ["finding"] = new JsonObject
                 {
                     ["type"] = "string",
-                    ["enum"] = new JsonArray(PerioRun.Findings.Select(f => (JsonNode)f.Item1).ToArray()),
+                    ["enum"] = new JsonArray(PerioRun.Findings.Select(f => (JsonNode)f.Kind).ToArray()),
                 },
                 ["value"] = new JsonObject
                 {
@@ -602,7 +602,7 @@ public static class PerioTools
                     }
                     var measure = PerioNames.TryParseMeasure(Str(args["type"]), out var named) ? named : session.ActiveMeasure;
                     var field = Measures.FieldOf(measure);
-                    string key = PerioNames.SiteValues.First(v => v.Item2 == field).Item1;
+                    string key = PerioNames.SiteValues.First(v => v.Field == field).Name;
                     var run = PerioRun.Read(args, false);
                     int places = run.Places;
                     aims.Add(tooth);
@@ -642,7 +642,7 @@ public static class PerioTools
                 {
                     var measure = PerioNames.TryParseMeasure(Str(args["type"]), out var named) ? named : session.ActiveMeasure;
                     var field = Measures.FieldOf(measure);
-                    string key = PerioNames.SiteValues.First(v => v.Item2 == field).Item1;
+                    string key = PerioNames.SiteValues.First(v => v.Field == field).Name;
                     var run = PerioRun.Read(args, false);
                     // A side or arch with no tooth starts at the first open site of that pass.
                     // Otherwise the run starts at the measure's own head.
@@ -669,7 +669,7 @@ public static class PerioTools
                         if (namesPass)
                         {
                             string arch = maxillary is bool upper ? (upper ? "upper" : "lower") : "-";
-                            string sideName = passSide is Side named2 ? PerioNames.Of(named2) : "-";
+                            string sideName = passSide is Side side ? PerioNames.Of(side) : "-";
                             aims.Add("pass " + arch + " " + sideName);
                         }
                         count = run.Places;
@@ -1382,7 +1382,7 @@ public static class PerioTools
         // changed value.
         int tooth = changed[0].Key.Tooth;
         string listed = string.Join(", ", changed.Select(c => c.Key.Field != Field.Mobility
-            ? $"{PerioNames.SiteValues.First(v => v.Item2 == c.Key.Field).Item1} {Sites.Name(c.Key.Site)} {c.Was}"
+            ? $"{PerioNames.SiteValues.First(v => v.Field == c.Key.Field).Name} {Sites.Name(c.Key.Site)} {c.Was}"
             : $"mobility {c.Was}"));
         return Fail(tool,
             $"Tooth {tooth} already has {listed}, and this would change it. Nothing was written. If the clinician named this tooth and said these numbers for it, with or without \"actually\", \"sorry\" or \"make that\", it is a correction: send the same call with overwrite:true now. If the tooth, the side or the measurement was your guess, send the numbers where they were meant (recession, MGJ, another tooth or side).",
@@ -1566,9 +1566,9 @@ public static class PerioTools
                 return Array.Empty<string>();
             }
             return PerioNames.MarkerFlags
-                .Where(m => args[m.Item1] is JsonObject sites
+                .Where(m => args[m.Name] is JsonObject sites
                     && sites.Any(site => site.Value is JsonValue flag && flag.TryGetValue<bool>(out var on) && !on))
-                .Select(m => m.Item1)
+                .Select(m => m.Name)
                 .ToList();
         }
         catch (Exception e) when (e is JsonException or ArgumentException or InvalidOperationException)
@@ -2253,7 +2253,7 @@ public static class PerioTools
         return new ToolOutcome(Clear, true, PerioText.Ok(output, session), changes, message, false, null, null, null);
     }
 
-    private static string KindNames => string.Join(", ", PerioKindNames.Names.Select(n => n.Item1));
+    private static string KindNames => string.Join(", ", PerioKindNames.Names.Select(n => n.Name));
 
     private static ToolOutcome DoUndo(string name, PerioSession session, UndoResult? result)
     {
@@ -2376,7 +2376,7 @@ public static class PerioTools
         }
         // A cell whose field is not a site value (mobility) has no name in SiteValues, so it falls
         // back to "mobility".
-        string kind = PerioNames.SiteValues.FirstOrDefault(v => v.Item2 == both.Key.Field).Item1 ?? "mobility";
+        string kind = PerioNames.SiteValues.FirstOrDefault(v => v.Field == both.Key.Field).Name ?? "mobility";
         return $"Two values were given for tooth {both.Key.Tooth} {kind} {Sites.Name(both.Key.Site)}: {string.Join(" and ", both.Select(w => w.Value))}. Nothing was written. Send the run again with the one the clinician meant, or ask with show_message.";
     }
 
