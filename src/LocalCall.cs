@@ -90,14 +90,13 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
         bool probing = exam.ActiveMeasure == Measure.Probing && exam.Heads.Focus == null;
         if (probing)
         {
-            var around = SpokenRun.AroundTo(words);
             // Only probing goes around 1-2-3, and only with values nine or smaller
             // ('around 2 to 5' — better never than mistaken).
-            if (around is { } qualified && exam.Heads.Probing is { } head)
+            if (SpokenRun.AroundTo(words) is { } around && exam.Heads.Probing is { } head)
             {
-                // The qualified text is read with the range flag off, so only the plain values
+                // The text after the move is read with the range flag off, so only the plain values
                 // after 'around' count.
-                var values = SpokenRun.OnlyNumbers(qualified.Text, false);
+                var values = SpokenRun.OnlyNumbers(around.Text, false);
                 if (values != null && values.All(v => v <= 9))
                     return new LocalCall(LocalRule.Around, "stream_perio", new JsonObject { ["run"] = Numbers(values) });
             }
@@ -240,8 +239,7 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
         // The run lead is used only when neither the words nor an earlier tooth gives one, so the
         // cell is the lead only in that case.
         Position? lead = said.Tooth == null && exam.FindingTooth == null ? exam.RunLead : null;
-        var spoken = said.Tooth ?? exam.FindingTooth ?? lead?.Tooth;
-        if (spoken is not { } tooth) return null;
+        if ((said.Tooth ?? exam.FindingTooth ?? lead?.Tooth) is not { } tooth) return null;
 
         var field = PerioRun.Findings.First(f => f.Kind == said.Kind).Field;
         Position? at = lead;

@@ -13,8 +13,7 @@ public static class PerioCalculations {
         // probing 5 and margin 2 give 7.
         if (chart.Probing(tooth, site) is not int probing || chart.GingivalMargin(tooth, site) is not int margin) return null;
 
-        int cal = probing + margin;
-        return cal;
+        return probing + margin;
     }
 
     /// <summary>Attached gingiva: MGJ minus probing.</summary>

@@ -41,10 +41,9 @@ public static class PerioNavigator
     /// </summary>
     public static IReadOnlyList<Position> FullPath(Measure measure, PerioSettings settings)
     {
-        var passes = settings.Order.Passes;
         // The capacity is 32 teeth times 6 sites, the most the exam can have.
         var positions = new List<Position>(192);
-        foreach (var pass in passes)
+        foreach (var pass in settings.Order.Passes)
         {
             foreach (var tooth in pass.Teeth)
             {

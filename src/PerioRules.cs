@@ -78,7 +78,7 @@ public static class PerioRules
         }
         // Missing, MGJ, furcation and marker writes take their own rules; every other field, and a
         // permitted MGJ or furcation value, falls to the range check from Lowest to MaxMm.
-        var reason = key.Field switch
+        return key.Field switch
         {
             Field.Missing when value is not (null or 1)
                 => new Refusal("missing is either marked (1) or not (null).", SayItAgain),
@@ -106,7 +106,6 @@ public static class PerioRules
                       $"{value} is out of range. {SayAgain}")
                 : null,
         };
-        return reason;
     }
 
     /// <summary>Whether a cell would hold this value.</summary>

@@ -240,8 +240,7 @@ public sealed partial class PerioSession
 
     internal void NoteProbingRun(IReadOnlyList<Position> sites)
     {
-        IReadOnlyList<Position> stops = [.. sites];
-        _probingRun = (stops, _heads);
+        _probingRun = ([.. sites], _heads);
     }
 
     internal void EndProbingRun() => _probingRun = null;
@@ -371,7 +370,7 @@ public sealed partial class PerioSession
             // all of them are on one tooth; any other field, or two teeth, gives null.
             FindingTooth = keys.All(k => k.Field is Field.Furcation or Field.Mobility)
                            && keys.Select(k => k.Tooth).Distinct().Count() == 1
-                ? keys[0].Tooth : (int?)null;
+                ? keys[0].Tooth : null;
         }
         else if (_headsAtTurnStart != _heads)
         {

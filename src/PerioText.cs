@@ -230,7 +230,7 @@ public static class PerioText
             ["probe_order"] = ProbeOrderNode(session.Settings.Order, chart.MissingTeeth),
             ["missing"] = MissingList(chart),
             ["heads"] = Heads(session),
-            ["charted"] = charted.Count > 0 ? (JsonNode?)charted : "nothing yet"
+            ["charted"] = charted.Count > 0 ? charted : "nothing yet"
         };
         if (Marks(session) is { } marksNode)
         {
@@ -378,7 +378,7 @@ public static class PerioText
     private static JsonArray MissingList(PerioChart chart)
     {
         JsonArray missing = [];
-        foreach (JsonNode? tooth in chart.MissingTeeth.Order().Select(t => (JsonNode?)t))
+        foreach (JsonNode? tooth in chart.MissingTeeth.Order())
         {
             missing.Add(tooth);
         }
