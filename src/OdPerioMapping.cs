@@ -39,7 +39,7 @@ public static class OdPerioMapping
     /// <summary>The engine's value back out of OD's, or <c>null</c> when it is not one of them.</summary>
     public static int? DecodeGingivalMargin(int stored) => stored switch
     {
-        >= 0 and <= 19 => stored,
+        >= 0 and <= PerioRules.MaxMm => stored,
         >= 101 and <= 119 => -(stored - 100),
         _ => null,
     };
@@ -115,7 +115,7 @@ public static class OdPerioMapping
                 case Mobility:
                     // Mobility outside 0 to 19, including the -1 of an unmeasured tooth, is not
                     // carried into the chart.
-                    if (row.ToothValue is >= 0 and <= 19) chart.Set(CellKey.ToothLevel(tooth, Field.Mobility), row.ToothValue);
+                    if (row.ToothValue is >= 0 and <= PerioRules.MaxMm) chart.Set(CellKey.ToothLevel(tooth, Field.Mobility), row.ToothValue);
                     break;
                 case Probing:
                     Fill(chart, tooth, Field.Probing, row, Millimeters);
@@ -222,7 +222,7 @@ public static class OdPerioMapping
     /// The range 0 to 19 matches the plain range of the margin decoding; -1 and other out-of-range
     /// values decode to null and leave the site open.
     /// </summary>
-    private static int? Millimeters(int v) => v is >= 0 and <= 19 ? v : null;
+    private static int? Millimeters(int v) => v is >= 0 and <= PerioRules.MaxMm ? v : null;
 
     /// <summary>
     /// The tooth value is -1 on every site row; only SkipTooth and Mobility rows use it.

@@ -207,8 +207,8 @@ public static class PerioTools
                              new JsonObject
                              {
                                  ["type"] = "integer",
-                                 ["minimum"] = -9,
-                                 ["maximum"] = 19,
+                                 ["minimum"] = PerioRules.MinRecession,
+                                 ["maximum"] = PerioRules.MaxMm,
                              },
                              MarkItem(),
                              FindingItem()),
@@ -292,8 +292,8 @@ public static class PerioTools
                 ["value"] = new JsonObject
                 {
                     ["type"] = "integer",
-                    ["minimum"] = -9,
-                    ["maximum"] = 19,
+                    ["minimum"] = PerioRules.MinRecession,
+                    ["maximum"] = PerioRules.MaxMm,
                     ["description"] = "Negative only for recession, the gum above the CEJ (\"minus 2 mm recession\").",
                 },
                 ["site"] = RiderSiteSchema(
@@ -389,7 +389,7 @@ public static class PerioTools
             {
                 ["type"] = new JsonArray((JsonNode)"integer", (JsonNode)"null"),
                 ["minimum"] = PerioRules.Lowest(field),
-                ["maximum"] = 19,
+                ["maximum"] = PerioRules.MaxMm,
             }, "Site to " + noun + "; null clears the site.");
         }
         foreach (var (name, _) in PerioNames.MarkerFlags)
@@ -401,7 +401,7 @@ public static class PerioTools
         {
             ["type"] = new JsonArray((JsonNode)"integer", (JsonNode)"null"),
             ["minimum"] = 0,
-            ["maximum"] = 19,
+            ["maximum"] = PerioRules.MaxMm,
             ["description"] = "Tooth mobility grade; null clears it.",
         };
         return props;
