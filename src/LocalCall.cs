@@ -75,7 +75,7 @@ public sealed record LocalCall(LocalRule Rule, string Tool, IReadOnlyList<JsonOb
     private static LocalCall? ReadRules(string words, PerioSession exam, string? previous)
     {
         // Sound and acoustic artifacts the mic writes around the words must not shape the
-        // parse — a filler's 'one' is not a claimed mark ("Um, one", SessionFillerTests).
+        // parse — a filler's 'one' is not a claimed mark ("Um, one").
         words = SpokenRun.WithoutFillers(words);
 
         // Recession's legitimate +/− range probing cannot stretch the same way — a run

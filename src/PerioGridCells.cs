@@ -3,7 +3,7 @@ namespace BrideTro.Perio;
 using System.Collections.Generic;
 using System.Linq;
 
-/// How a cell reads as one of the 128 keys, and what it shows (§4).
+/// How a cell reads as one of the 128 keys, and what it shows.
 public static class PerioGridCells
 {
     /// The chart's figure in this cell, or null where the row shows none.
@@ -38,7 +38,7 @@ public static class PerioGridCells
         or GridRowKind.Mobility;
 
     /// The value shown in a cell, and whether it carried forward from an
-    /// earlier play — `null` where there's nothing to show at all.
+    /// earlier exam — `null` where there's nothing to show at all.
     public static (int Value, bool FromEarlier)? Shown(
         GridRow row, int column, PerioChart chart, IReadOnlyList<PerioChart> earlier)
     {
@@ -60,7 +60,7 @@ public static class PerioGridCells
         return null;
     }
 
-    /// Whether the reading is on the red side of the stock limits (§4).
+    /// Whether the reading is on the red side of the stock limits.
     public static bool IsRed(GridRow row, int value, RedThresholds limits) => row.Kind switch
     {
         GridRowKind.History or GridRowKind.Probing => PerioCalculations.IsRed(RowKind.Probing, value, limits),
@@ -73,7 +73,7 @@ public static class PerioGridCells
         _ => false,
     };
 
-    /// The §3 key a cell records — a tooth-level field is site-independent,
+    /// The key a cell records — a tooth-level field is site-independent,
     /// whatever cell names it.
     public static CellKey? Key(GridRow row, int column)
     {

@@ -26,7 +26,7 @@ public sealed record GridRow(bool Maxillary, Side? Side, GridRowKind Kind, int H
     };
 }
 
-/// The geometry of the perio chart (§4): the teeth of an arch across, three
+/// The geometry of the perio chart: the teeth of an arch across, three
 /// sites each, and the measurement rows on either side of the tooth numbers.
 public static class PerioGridLayout
 {

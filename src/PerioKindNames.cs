@@ -3,7 +3,7 @@ namespace BrideTro.Perio;
 using System.Collections.Generic;
 using System.Linq;
 
-/// The row kinds by name — what a correction or a command names (§11).
+/// The row kinds by name — what a correction or a command names.
 public static class PerioKindNames
 {
     /// Every name a kind goes by: the single kinds, then the groups.

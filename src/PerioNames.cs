@@ -4,9 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-/// Parsing the words and labels that name things in a play (guide section 11).
+/// Parsing the words and labels that name things in an exam.
 ///
-/// The spoken form and the edited-form label are one grammar (section 11.3);
+/// The spoken form and the edited-form label are one grammar;
 /// these are the word-level half of it.
 public static class PerioNames
 {
@@ -14,7 +14,7 @@ public static class PerioNames
     public const string Tooth = "tooth";
     public const string Arch = "arch";
 
-    /// The four kinds a site play controls by site — guide section 11.1.
+    /// The four kinds an exam records by site.
     public static IReadOnlyList<(string Name, Field Field)> SiteValues { get; } =
     [
         ("probing", Field.Probing),

@@ -7,7 +7,7 @@ namespace BrideTro.Perio;
 /// <summary>
 /// The order in which a periodontal charting runs its passes.
 ///
-/// A period has four passes, one per side of each arch. A <see cref="ProbeOrder"/> built through <see cref="TryCreate"/> has all four of them placed and no side twice.
+/// An exam has four passes, one per side of each arch. A <see cref="ProbeOrder"/> built through <see cref="TryCreate"/> has all four of them placed and no side twice.
 /// </summary>
 [JsonConverter(typeof(ProbeOrderJsonConverter))]
 public sealed record ProbeOrder
